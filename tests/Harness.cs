@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -11,27 +12,37 @@ using Xunit;
 
 namespace AlroVel.Tests {
     /// <summary>
-    /// An InstallerWindow shown on a thread of its own with its own message loop, read and driven through Invoke.
+    /// An InstallerWindow run by Application.Run, as Program runs it, and read and driven through Invoke. All windows
+    /// run one after another on one thread: Mono's WindowsFormsSynchronizationContext posts every await's
+    /// continuation to the thread that first used it.
     /// </summary>
     internal sealed class ShownWindow : IDisposable {
-        internal InstallerWindow Form;
-        readonly ManualResetEventSlim shown = new ManualResetEventSlim(), closed = new ManualResetEventSlim();
-
-        internal ShownWindow(Func<InstallerWindow> create) {
-            Thread thread = new Thread(() => {
-                Form = create();
-                Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
-                closed.Set();
-            });
+        static readonly BlockingCollection<Action> windows = new BlockingCollection<Action>();
+        static ShownWindow() {
+            Thread thread = new Thread(() => { foreach (Action run in windows.GetConsumingEnumerable()) { run(); } });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(30)), "the window was not shown");
+        }
+
+        internal InstallerWindow Form;
+        readonly ManualResetEventSlim shown = new ManualResetEventSlim(), closed = new ManualResetEventSlim();
+        Exception failure;
+
+        internal ShownWindow(Func<InstallerWindow> create) {
+            windows.Add(() => {
+                try {
+                    Form = create();
+                    Form.Shown += (s, e) => shown.Set();
+                    Application.Run(Form);
+                } catch (Exception error) { failure = error; }
+                closed.Set();
+            });
+            WaitHandle.WaitAny(new[] { shown.WaitHandle, closed.WaitHandle }, TimeSpan.FromSeconds(30));
+            Assert.True(shown.IsSet, "the window was not shown: " + failure);
         }
 
         internal T On<T>(Func<T> read) { return (T)Form.Invoke(read); }
-        internal bool Closed { get { return closed.IsSet; } }
         internal bool WaitClosed(int seconds) { return closed.Wait(TimeSpan.FromSeconds(seconds)); }
         internal void Click() { On(() => { Form.ActionButton.PerformClick(); return true; }); }
         internal string Texts {
@@ -87,10 +98,41 @@ namespace AlroVel.Tests {
             }
         }
 
+        /// <summary>
+        /// Writes the embedded VendorInstaller resource into a new Payload-* folder as Payload.Write does, without
+        /// verifying it: tests of what lies past the integrity check begin here, behind it.
+        /// </summary>
+        internal static string ExtractUnverified(string root) {
+            string directory = Path.Combine(root, "Payload-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, Payload.Name);
+            using (Stream source = typeof(Payload).Assembly.GetManifestResourceStream("VendorInstaller"))
+            using (Stream target = File.Create(path)) { source.CopyTo(target); }
+            return path;
+        }
+
+        /// <summary>Writes an executable /bin/sh script into the folder.</summary>
+        internal string Script(string name, string body) {
+            string path = Path.Combine(Root, name);
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            using (System.Diagnostics.Process chmod = System.Diagnostics.Process.Start("chmod", "+x \"" + path + "\"")) { chmod.WaitForExit(); }
+            return path;
+        }
+
+        /// <summary>The running processes whose command line names this folder (a zombie's is empty).</summary>
+        internal int[] Running {
+            get {
+                return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit))
+                    .Where(pid => { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root); } catch (IOException) { return false; } })
+                    .Select(int.Parse).ToArray();
+            }
+        }
+
         internal string[] Logs { get { return Directory.GetFiles(Root, "Setup-*.log"); } }
         internal string[] Payloads { get { return Directory.GetDirectories(Root, "Payload-*"); } }
 
         public void Dispose() {
+            foreach (int pid in Running) { try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch (Exception) { } }
             RemoveApp(StandInKey);
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
