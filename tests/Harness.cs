@@ -25,6 +25,9 @@ namespace AlroVel.Tests {
             thread.Start();
         }
 
+        /// <summary>Runs the action on the windows' thread, after the windows before it.</summary>
+        internal static void Post(Action action) { windows.Add(action); }
+
         internal InstallerWindow Form;
         readonly ManualResetEventSlim shown = new ManualResetEventSlim(), closed = new ManualResetEventSlim();
         Exception failure;
@@ -123,7 +126,7 @@ namespace AlroVel.Tests {
         internal int[] Running {
             get {
                 return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit))
-                    .Where(pid => { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root); } catch (IOException) { return false; } })
+                    .Where(pid => { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root); } catch (Exception) { return false; } })
                     .Select(int.Parse).ToArray();
             }
         }
