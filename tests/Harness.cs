@@ -25,6 +25,18 @@ namespace AlroVel.Tests {
             thread.Start();
         }
 
+        internal static readonly Func<string, bool> NeverAsked = message => { throw new InvalidOperationException("unexpected question: " + message); };
+
+        /// <summary>
+        /// An install window as Program starts it, with a temporary root; by default it extracts behind the integrity
+        /// check (Scratch.ExtractUnverified) and asks nothing.
+        /// </summary>
+        internal static ShownWindow Install(Scratch scratch, Func<Inventory> scan = null, Func<string, string> extract = null,
+                                            Func<string, string, InstallControl, int> run = null, Func<string, bool> confirm = null) {
+            return new ShownWindow(() => new InstallerWindow(false, scan ?? Detection.Scan, extract ?? Scratch.ExtractUnverified,
+                run ?? ProcessTree.RunControlled, scratch.Root, confirm ?? NeverAsked));
+        }
+
         /// <summary>Runs the action on the windows' thread, after the windows before it.</summary>
         internal static void Post(Action action) { windows.Add(action); }
 
@@ -112,6 +124,12 @@ namespace AlroVel.Tests {
             using (Stream source = typeof(Payload).Assembly.GetManifestResourceStream("VendorInstaller"))
             using (Stream target = File.Create(path)) { source.CopyTo(target); }
             return path;
+        }
+
+        /// <summary>Runs the action with the installer stand-in's download taking the given seconds.</summary>
+        internal static void WithStandInSeconds(string seconds, Action action) {
+            Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", seconds);
+            try { action(); } finally { Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", null); }
         }
 
         /// <summary>Writes an executable /bin/sh script into the folder.</summary>

@@ -12,22 +12,11 @@ namespace AlroVel.Tests {
     public class InstallTests {
         static readonly Func<string, bool> Yes = message => true;
 
-        static ShownWindow Start(Scratch scratch, Func<Inventory> scan = null, Func<string, string> extract = null,
-                                 Func<string, string, InstallControl, int> run = null, Func<string, bool> confirm = null) {
-            return new ShownWindow(() => new InstallerWindow(false, scan ?? Detection.Scan, extract ?? Scratch.ExtractUnverified,
-                run ?? ProcessTree.RunControlled, scratch.Root, confirm ?? (message => { throw new InvalidOperationException("unexpected question: " + message); })));
-        }
-
-        static void WithStandInSeconds(string seconds, Action action) {
-            Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", seconds);
-            try { action(); } finally { Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", null); }
-        }
-
         [Fact]
         public void InstallsTheClientAndCleansUpThePayload() {
-            WithStandInSeconds("0", () => {
+            Scratch.WithStandInSeconds("0", () => {
                 using (Scratch scratch = new Scratch())
-                using (ShownWindow window = Start(scratch)) {
+                using (ShownWindow window = ShownWindow.Install(scratch)) {
                     window.Until(() => !window.Form.IsBusy, 60);
                     Assert.Contains("Installation complete", window.Texts);
                     Assert.Equal(0, window.On(() => window.Form.Result));
@@ -41,7 +30,7 @@ namespace AlroVel.Tests {
         public void AnInstalledClientEndsSetupBeforeExtracting() {
             using (Scratch scratch = new Scratch()) {
                 Scratch.WriteApp(Scratch.StandInKey, "Zebis Managed Backup", "2.0");
-                using (ShownWindow window = Start(scratch)) {
+                using (ShownWindow window = ShownWindow.Install(scratch)) {
                     window.Until(() => !window.Form.IsBusy, 30);
                     Assert.Contains("Already installed", window.Texts);
                     Assert.Equal(0, window.On(() => window.Form.Result));
@@ -56,7 +45,7 @@ namespace AlroVel.Tests {
             unreadable.Errors.Add("Could not read Windows Installed Apps (LocalMachine / Registry64): denied");
             bool ran = false;
             using (Scratch scratch = new Scratch())
-            using (ShownWindow window = Start(scratch, scan: () => unreadable, run: (exe, arguments, control) => { ran = true; return 0; })) {
+            using (ShownWindow window = ShownWindow.Install(scratch, scan: () => unreadable, run: (exe, arguments, control) => { ran = true; return 0; })) {
                 window.Until(() => !window.Form.IsBusy, 30);
                 Assert.Contains("Installation paused", window.Texts);
                 Assert.Equal(1, window.On(() => window.Form.Result));
@@ -70,7 +59,7 @@ namespace AlroVel.Tests {
             ManualResetEventSlim scanning = new ManualResetEventSlim(), release = new ManualResetEventSlim();
             bool ran = false;
             using (Scratch scratch = new Scratch())
-            using (ShownWindow window = Start(scratch, scan: () => { scanning.Set(); release.Wait(); return Detection.Scan(); },
+            using (ShownWindow window = ShownWindow.Install(scratch, scan: () => { scanning.Set(); release.Wait(); return Detection.Scan(); },
                                               run: (exe, arguments, control) => { ran = true; return ProcessTree.RunControlled(exe, arguments, control); }, confirm: Yes)) {
                 Assert.True(scanning.Wait(TimeSpan.FromSeconds(30)));
                 window.Click();
@@ -84,9 +73,9 @@ namespace AlroVel.Tests {
 
         [Fact]
         public void ForceStopEndsTheInstallerAfterTenSeconds() {
-            WithStandInSeconds("120", () => {
+            Scratch.WithStandInSeconds("120", () => {
                 using (Scratch scratch = new Scratch())
-                using (ShownWindow window = Start(scratch, confirm: Yes)) {
+                using (ShownWindow window = ShownWindow.Install(scratch, confirm: Yes)) {
                     window.Until(() => window.Form.IsBusy && scratch.Running.Length > 0, 60);
                     window.Click();
                     Assert.Equal("Stopping...", window.On(() => window.Form.ActionButton.Text));
@@ -108,7 +97,7 @@ namespace AlroVel.Tests {
         [InlineData(5, false, false, 1, "Setup needs attention")]
         public void TheOutcomeFollowsTheReportTheAppListAndTheExitCode(int code, bool register, bool failure, int result, string heading) {
             using (Scratch scratch = new Scratch())
-            using (ShownWindow window = Start(scratch, run: (exe, arguments, control) => {
+            using (ShownWindow window = ShownWindow.Install(scratch, run: (exe, arguments, control) => {
                 if (register) { Scratch.WriteApp(Scratch.StandInKey, "Zebis Managed Backup", "2.0"); }
                 if (failure) { control.ReportFailure("Setup could not download its files\r\nHTTP error 404: Not Found"); }
                 return code;

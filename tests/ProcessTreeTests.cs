@@ -63,14 +63,11 @@ namespace AlroVel.Tests {
         [Fact]
         public void TheInstallerStandInRegistersTheClient() {
             using (Scratch scratch = new Scratch()) {
-                Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", "0");
-                try {
+                Scratch.WithStandInSeconds("0", () => {
                     string installer = Scratch.ExtractUnverified(scratch.Root);
                     Assert.Equal(0, ProcessTree.RunControlled(installer, Payload.Arguments, new InstallControl()));
                     Assert.Contains(Detection.Scan().Installed, line => line.Contains("Zebis Managed Backup 1.0.0"));
-                } finally {
-                    Environment.SetEnvironmentVariable("VENDOR_STANDIN_SECONDS", null);
-                }
+                });
             }
         }
     }

@@ -5,12 +5,10 @@ using Xunit;
 
 namespace AlroVel.Tests {
     public class WindowTests {
-        static Func<string, bool> NeverAsked = message => { throw new InvalidOperationException("unexpected question: " + message); };
-
         [Fact]
         public void AStartStopsAtTheIntegrityCheckOfTheEmbeddedInstaller() {
             using (Scratch scratch = new Scratch())
-            using (ShownWindow window = new ShownWindow(() => new InstallerWindow(false, Detection.Scan, Payload.Write, ProcessTree.RunControlled, scratch.Root, NeverAsked))) {
+            using (ShownWindow window = ShownWindow.Install(scratch, extract: Payload.Write)) {
                 window.Until(() => !window.Form.IsBusy, 60);
                 Assert.Equal(1, window.On(() => window.Form.Result));
                 Assert.Contains("Setup needs attention", window.Texts);
@@ -28,7 +26,7 @@ namespace AlroVel.Tests {
             Func<Inventory> scan = () => { throw new InvalidOperationException("preview scanned"); };
             Func<string, string> extract = root => { throw new InvalidOperationException("preview extracted"); };
             Func<string, string, InstallControl, int> run = (exe, arguments, control) => { throw new InvalidOperationException("preview ran"); };
-            using (ShownWindow window = new ShownWindow(() => new InstallerWindow(true, scan, extract, run, null, NeverAsked))) {
+            using (ShownWindow window = new ShownWindow(() => new InstallerWindow(true, scan, extract, run, null, ShownWindow.NeverAsked))) {
                 Assert.Equal("Close", window.On(() => window.Form.ActionButton.Text));
                 window.Click();
                 Assert.True(window.WaitClosed(10));
