@@ -82,7 +82,8 @@ namespace AlroVel {
                     continue;
                 }
 
-                foreach (RegistryHive hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser }) {
+                // The current-user key is shared by both views, so it is read in the 32-bit view only.
+                foreach (RegistryHive hive in view == RegistryView.Registry64 ? new[] { RegistryHive.LocalMachine } : new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser }) {
                     try {
                         foreach (RegisteredApplication app in readApps(hive, view)) {
                             if (app == null || app.Hidden || !IsACB(app.DisplayName)) {

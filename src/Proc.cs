@@ -184,7 +184,7 @@ namespace AlroVel {
                                     // name matches.
                                     bool runtime = pid != info.pid && IsRuntime(process);
                                     // aliases makes each pid reported only once across iterations.
-                                    if (observe != null && aliases.Add(pid)) { observe("PID=" + pid + " root=" + info.pid + " name=" + process.ProcessName + " runtime=" + runtime + " path=" + process.MainModule.FileName); }
+                                    if (observe != null && aliases.Add(pid)) { string path; try { path = process.MainModule.FileName; } catch (Win32Exception) { path = "(unreadable)"; } observe("PID=" + pid + " root=" + info.pid + " name=" + process.ProcessName + " runtime=" + runtime + " path=" + path); }
                                     if (runtime) { continue; }
                                     visible.Add(pid); active = true;
                                 }

@@ -39,7 +39,7 @@ namespace AlroVel.Tests {
             Assert.Equal(new[] { "Registered Windows app: Zebis Managed Backup 3.0 [test]" }, inventory.Installed);
             Assert.Equal(new[] { "Could not read Windows Installed Apps (CurrentUser / Registry32): denied" }, inventory.Errors);
             Assert.Contains("LocalMachine/Registry64", read);
-            Assert.Contains("CurrentUser/Registry64", read);
+            Assert.DoesNotContain("CurrentUser/Registry64", read);
             Assert.Empty(inventory.Notes);
             Assert.False(inventory.CanInstall);
         }
