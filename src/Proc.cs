@@ -188,7 +188,7 @@ namespace AlroVel {
                                     if (runtime) { continue; }
                                     visible.Add(pid); active = true;
                                 }
-                            } catch (ArgumentException) { } catch (InvalidOperationException) { }
+                            } catch (ArgumentException) { } catch (InvalidOperationException) { } catch (Win32Exception) { }
                         }
                     } finally { Marshal.FreeHGlobal(block); }
                     // Poll also runs on the final pass, so a failure dialog is still seen just
