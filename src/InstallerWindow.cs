@@ -177,7 +177,7 @@ namespace AlroVel
                 // file.
                 logPath=Path.Combine(root,"Setup-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Process.GetCurrentProcess().Id+".log");
                 logLink.Visible=true;
-                Log("ValriVio " + Assembly.GetExecutingAssembly().GetName().Version + " started. Payload SHA256=5A1ECB947435917E59C37F812BA9F2A6A0491ADA1B7A56E78ACDDF3BC01F975C");
+                Log("ValriVio " + Assembly.GetExecutingAssembly().GetName().Version + " started. Payload SHA256=" + Payload.Hash);
                 var inventory = await Task.Run(scan);
                 Log(inventory.Detail);
                 CheckCancellation();
@@ -204,8 +204,8 @@ namespace AlroVel
                     else
                     {
                         SetText("Installing your backup","Brisaria Managed Backup is downloading and installing.\r\n\r\nPlease keep this window open until setup is complete.","Downloading and installing · This may take several minutes");
-                        Log("Launching embedded installer with /verysilent /LANG=en /TASKS=\"EveryOne\"");
-                        var code = await Task.Run(()=>run(extracted,"/verysilent /LANG=en /TASKS=\"EveryOne\"",control));
+                        Log("Launching embedded installer with " + Payload.Arguments);
+                        var code = await Task.Run(()=>run(extracted,Payload.Arguments,control));
                         Log("Vendor exit code: "+code);
                         // A failure reported through control overrides the exit code, so a
                         // download error is never shown as a cancel or a success.
