@@ -91,7 +91,7 @@ namespace AlroVel {
                     }
                     if (cancel && body.StartsWith("Setup is not complete", StringComparison.OrdinalIgnoreCase)) {
                         // IDYES confirms leaving the unfinished setup.
-                        IntPtr no = GetDlgItem(window, 6); if (no != IntPtr.Zero) { PostMessage(no, 0x00F5, IntPtr.Zero, IntPtr.Zero); }
+                        IntPtr yes = GetDlgItem(window, 6); if (yes != IntPtr.Zero) { PostMessage(yes, 0x00F5, IntPtr.Zero, IntPtr.Zero); }
                     }
                 }
                 // While cancelling, these window classes receive WM_CLOSE (0x0010) on every poll
@@ -151,7 +151,7 @@ namespace AlroVel {
             if (control.CancellationRequested) { return 1602; }  // Typed cancellation before the vendor is touched.
             IntPtr job = CreateJobObject(IntPtr.Zero, null); if (job == IntPtr.Zero) { throw WinError(); }
             PROCESSINFO info = new PROCESSINFO(); bool resumed = false, killedByUs = false;
-            HashSet<int> aliases = new HashSet<int>();
+            HashSet<int> reported = new HashSet<int>();
             try {
                 // flags 1 is STARTF_USESHOWWINDOW and show 0 is SW_HIDE. A StringBuilder is used
                 // because CreateProcess may write into the command buffer.
@@ -161,8 +161,8 @@ namespace AlroVel {
                     false, 0x08000004, IntPtr.Zero, Path.GetDirectoryName(exe), ref si, out info)) { throw WinError(); }
                 // The process is still suspended, so killing it here means nothing ran outside the
                 // job.
-                if (!AssignProcessToJobObject(job, info.process)) { Exception text = WinError(); TerminateProcess(info.process, 1); throw text; }
-                if (ResumeThread(info.thread) == uint.MaxValue) { Exception text = WinError(); TerminateProcess(info.process, 1); throw text; }
+                if (!AssignProcessToJobObject(job, info.process)) { Exception error = WinError(); TerminateProcess(info.process, 1); throw error; }
+                if (ResumeThread(info.thread) == uint.MaxValue) { Exception error = WinError(); TerminateProcess(info.process, 1); throw error; }
                 // From here on, the finally block no longer terminates the root process.
                 resumed = true;
                 while (true) {
@@ -183,8 +183,8 @@ namespace AlroVel {
                                     // The root process is never treated as runtime, even if its
                                     // name matches.
                                     bool runtime = pid != info.pid && IsRuntime(process);
-                                    // aliases makes each pid reported only once across iterations.
-                                    if (observe != null && aliases.Add(pid)) { string path; try { path = process.MainModule.FileName; } catch (Win32Exception) { path = "(unreadable)"; } observe("PID=" + pid + " root=" + info.pid + " name=" + process.ProcessName + " runtime=" + runtime + " path=" + path); }
+                                    // Each pid is reported only once across iterations.
+                                    if (observe != null && reported.Add(pid)) { string path; try { path = process.MainModule.FileName; } catch (Win32Exception) { path = "(unreadable)"; } observe("PID=" + pid + " root=" + info.pid + " name=" + process.ProcessName + " runtime=" + runtime + " path=" + path); }
                                     if (runtime) { continue; }
                                     visible.Add(pid); active = true;
                                 }
