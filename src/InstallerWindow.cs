@@ -103,8 +103,8 @@ namespace AlroVel
             // The first "HTTP error" line is preferred. Otherwise the first non-empty line is
             // used, cut to 220 characters. If the text has no non-empty line, a fixed download
             // message is shown.
-            var urlError = System.Text.RegularExpressions.Regex.Match(text,"HTTP error[^\\r\\n]+",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            var message = urlError.Success ? urlError.Value : text.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+            var httpError = System.Text.RegularExpressions.Regex.Match(text,"HTTP error[^\\r\\n]+",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var message = httpError.Success ? httpError.Value : text.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             return message==null?"The backup installer could not download its files.":message.Substring(0,Math.Min(220,message.Length));
         }
         void UpdateCancellation()
